@@ -57,12 +57,12 @@ namespace GetNews
 			}
 			maxRecordset = null;
 			int lastRow = checked(ds.Tables[0].Rows.Count - 1);
-			for (int rowIndex = 1; rowIndex <= lastRow; rowIndex = checked(rowIndex + 1))
+			for (int rowIndex = 0; rowIndex <= lastRow; rowIndex = checked(rowIndex + 1))
 			{
 				ADODB.Recordset newRecordset = new ADODB.RecordsetClass();
 				newRecordset.Open("select * from TNews", connection, ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum.adLockPessimistic, -1);
 				newRecordset.AddNew(Type.Missing, Type.Missing);
-				newRecordset.Fields[0].Value = checked(maxNumber + rowIndex);
+				newRecordset.Fields[0].Value = checked(maxNumber + rowIndex + 1);
 				bool exists = false;
 				int lastColumn = checked(ds.Tables[0].Columns.Count - 1);
 				for (int columnIndex = 1; columnIndex <= lastColumn; columnIndex = checked(columnIndex + 1))
