@@ -20,8 +20,9 @@ while (true)
         var target = reader.ReadLine()?.Split(' ')[1];
         while (!string.IsNullOrEmpty(reader.ReadLine())) { }
         var file = Path.Combine(root, Uri.UnescapeDataString(new Uri(new Uri("http://localhost"), target).AbsolutePath).TrimStart('/'));
-        var body = File.Exists(file) ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not Found");
-        stream.Write(Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found")
+        bool found = File.Exists(file);
+        var body = found ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not Found");
+        stream.Write(Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found")
             + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
         stream.Write(body);
     }
