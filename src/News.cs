@@ -22,7 +22,7 @@ public class News
         {
             string bingUri1 = ConfigurationManager.AppSettings["BingAddress"] + "news/Bingsearch?";
             string bingId1 = Strings.StrReverse(ConfigurationManager.AppSettings["BingId"]);
-            var client = new WebClient { Encoding = System.Text.Encoding.UTF8 };
+            using var client = new WebClient { Encoding = System.Text.Encoding.UTF8 };
             client.Headers.Add("Ocp-Apim-Subscription-Key", bingId1);
             string n = bingUri1 + searchText;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -59,9 +59,10 @@ public class News
 
         try
         {
-            var cmd = new SqlCommand("SELECT COUNT(NoRecherche) as NombreAppels from NewsUsage WHERE DteUsed>=@DteBegin AND DteUsed<@DteEnd ", conn);
+            var cmd = new SqlCommand("SELECT COUNT(NoRecherche) as NombreAppels from NewsUsage WHERE DteUsed>=@DteBegin AND DteUsed<@DteEnd AND Cle=@Cle ", conn);
             cmd.Parameters.AddWithValue("@DteBegin", BeginDate);
             cmd.Parameters.AddWithValue("@DteEnd", EndDate.AddDays(1d));
+            cmd.Parameters.AddWithValue("@Cle", key.ToUpper());
             conn.Open();
             retVal = Conversions.ToInteger(cmd.ExecuteScalar());
         }

@@ -75,21 +75,27 @@ namespace GetNews
 				this.Table1 = table;
 				newsSet.Tables["TNews"].Rows.RemoveAt(checked(newsSet.Tables["TNews"].Rows.Count - 1));
 				this.Table1.Rows.RemoveAt(checked(this.Table1.Rows.Count - 1));
-				string dsn = "Provider=SQLOLEDB.1;Persist Security Info=False;User ID=sa;password=;Initial Catalog=NewsDB;Data Source=127.0.0.1";
+				string dsn = System.Configuration.ConfigurationManager.AppSettings["NewsDSN"];
 				Label label = this.Label2;
 				Functions.AddDataset2SQL(ref newsSet, dsn, ref label);
 				this.Label2 = label;
 			}
 			this.Label1.Text = "您好！歡迎參觀今日新聞(新聞來源：中時電子報)";
 			this.Label2.Text = ("現在時間：" + Conversions.ToString(DateTime.Now));
-			connectionString = "server=127.0.0.1;uid=sa;database=NewsDB;pwd=;";
+			connectionString = System.Configuration.ConfigurationManager.AppSettings["NewsDatabase"];
 			connection = new System.Data.SqlClient.SqlConnection(connectionString);
 			connection.Open();
 			sql = "select * from TNews order by number DESC";
 			adapter = new System.Data.SqlClient.SqlDataAdapter(sql, connection);
 			set = new DataSet();
-			adapter.Fill(set, "News");
-			connection.Close();
+			try
+			{
+				adapter.Fill(set, "News");
+			}
+			finally
+			{
+				connection.Close();
+			}
 			this.DataGrid1.DataSource = set;
 			this.DataGrid1.DataBind();
 		}

@@ -38,16 +38,22 @@ namespace GetNews
 			string connectionString;
 			System.Data.SqlClient.SqlCommand command;
 			System.Data.SqlClient.SqlConnection connection;
-			connectionString = "server=127.0.0.1;uid=sa;database=NewsDB;pwd=;";
+			connectionString = System.Configuration.ConfigurationManager.AppSettings["NewsDatabase"];
 			connection = new System.Data.SqlClient.SqlConnection(connectionString);
 			connection.Open();
 			command = new System.Data.SqlClient.SqlCommand();
 			command.CommandText = "select * from TNews where title like @title";
 			command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@title", "%" + this.TextBox1.Text + "%"));
 			command.Connection = connection;
-			this.DataGrid1.DataSource = command.ExecuteReader();
-			this.DataGrid1.DataBind();
-			connection.Close();
+			try
+			{
+				this.DataGrid1.DataSource = command.ExecuteReader();
+				this.DataGrid1.DataBind();
+			}
+			finally
+			{
+				connection.Close();
+			}
 		}
 
 		private void Button1_Click(object sender, EventArgs e)

@@ -76,7 +76,7 @@ namespace GetNews {
             DataSet dset;
             SqlDataAdapter da;
             SqlConnection cnn;
-            string connectionString = @"server=127.0.0.1;uid=sa;database=NewsDB;pwd=;";
+            string connectionString = System.Configuration.ConfigurationManager.AppSettings["NewsDatabase"];
 
             cnn = new SqlConnection(connectionString);
             cnn.Open();
@@ -84,7 +84,11 @@ namespace GetNews {
             string SQLStr = "select * from TNews";   
             da = new SqlDataAdapter (SQLStr, cnn);      
             dset = new DataSet() ;
-            da.Fill (dset, "News");
+            try {
+                da.Fill (dset, "News");
+            } finally {
+                cnn.Close();
+            }
             DataGrid1.DataSource = dset;
             DataGrid1.DataBind();
         }

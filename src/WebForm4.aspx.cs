@@ -131,6 +131,7 @@ namespace GetNews {
                                 
                 mrsTmp.MoveNext();
             }
+            mrsTmp.Close();
         }
 
         public WebForm4() {

@@ -8,13 +8,14 @@ namespace GetNews
 	internal sealed class Functions
 	{
 		// Methods
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public static ADODB.Recordset OpenRs(string SQL, ADODB.CursorTypeEnum CursorType = ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum LockType = ADODB.LockTypeEnum.adLockOptimistic, System.Web.UI.Page WebForm = null)
 		{
 			ADODB.Recordset recordset = new ADODB.RecordsetClass();
 			if ((NewsDB_conn == null))
 			{
 				NewsDB_conn = ((ADODB.Connection)(Interaction.CreateObject("ADODB.Connection", "")));
-				NewsDB_conn.Open("Provider=SQLOLEDB.1;Persist Security Info=False;User ID=sa;password=;Initial Catalog=NewsDB;Data Source=127.0.0.1", "", "", -1);
+				NewsDB_conn.Open(System.Configuration.ConfigurationManager.AppSettings["NewsDSN"], "", "", -1);
 			}
 			try
 			{
@@ -113,7 +114,7 @@ namespace GetNews
 			ADODB.Recordset maxRecordset = new ADODB.RecordsetClass();
 			maxRecordset.Open("select max(number) as maxnum from TNews", connection, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
 			int nextNumber;
-			if (!maxRecordset.BOF)
+			if (!maxRecordset.BOF && !Convert.IsDBNull(maxRecordset.Fields[0].Value))
 			{
 				nextNumber = Conversions.ToInteger(Operators.AddObject(maxRecordset.Fields[0].Value, 1));
 			}
@@ -126,15 +127,17 @@ namespace GetNews
 				int lastRecord = checked(rs.RecordCount - 1);
 				for (int recordIndex = 0; recordIndex <= lastRecord; recordIndex = checked(recordIndex + 1))
 				{
-					string sql = Conversions.ToString(Conversions.ToDouble("insert into TNews values(") + nextNumber);
+					string sql = "insert into TNews values(" + Conversions.ToString(nextNumber);
 					int lastField = checked(rs.Fields.Count - 1);
 					for (int fieldIndex = 0; fieldIndex <= lastField; fieldIndex = checked(fieldIndex + 1))
 					{
-						sql = Conversions.ToString(Operators.AddObject((sql + ","), rs.Fields[fieldIndex].Value));
+						sql = sql + ",'" + Convert.ToString(rs.Fields[fieldIndex].Value).Replace("'", "''") + "'";
 					}
 					sql += ")";
 					object recordsAffected;
 					connection.Execute(sql, out recordsAffected, -1);
+					nextNumber = checked(nextNumber + 1);
+					rs.MoveNext();
 				}
 			}
 			connection.Close();
@@ -144,9 +147,9 @@ namespace GetNews
 		{
 			System.Web.UI.WebControls.TableRow row = new System.Web.UI.WebControls.TableRow();
 			System.Web.UI.WebControls.TableCell linkCell = new System.Web.UI.WebControls.TableCell();
-			string before = Strings.Left(linkstr, linkstr.IndexOf(searchstr));
-			string after = Strings.Mid(linkstr, checked(linkstr.IndexOf(searchstr) + searchstr.Length + 1), linkstr.Length);
-			linkCell.Text = "<a href=\"" + System.Web.HttpUtility.HtmlAttributeEncode(urlstr) + "\" target=_blank>" + System.Web.HttpUtility.HtmlEncode(before) + "<font color=red>" + System.Web.HttpUtility.HtmlEncode(searchstr) + "</font>" + System.Web.HttpUtility.HtmlEncode(after) + "</a>";
+			string before = Strings.Left(linkstr, linkstr.IndexOf(searchstr, StringComparison.CurrentCultureIgnoreCase));
+			string after = Strings.Mid(linkstr, checked(linkstr.IndexOf(searchstr, StringComparison.CurrentCultureIgnoreCase) + searchstr.Length + 1), linkstr.Length);
+			linkCell.Text = "<a href=\"" + System.Web.HttpUtility.HtmlAttributeEncode(urlstr) + "\" target=_blank>" + System.Web.HttpUtility.HtmlEncode(before) + "<font color=red>" + System.Web.HttpUtility.HtmlEncode(linkstr.Substring(before.Length, searchstr.Length)) + "</font>" + System.Web.HttpUtility.HtmlEncode(after) + "</a>";
 			row.Cells.Add(linkCell);
 			System.Web.UI.WebControls.TableCell textCell = new System.Web.UI.WebControls.TableCell();
 			textCell.Text = System.Web.HttpUtility.HtmlEncode(linkstr);
@@ -162,9 +165,9 @@ namespace GetNews
 			System.Net.WebRequest request = System.Net.WebRequest.Create(URL);
 			request.Proxy = proxy;
 			request.Timeout = 9999;
-			System.Net.WebResponse response = request.GetResponse();
-			System.IO.Stream stream = response.GetResponseStream();
-			System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
+			using System.Net.WebResponse response = request.GetResponse();
+			using System.IO.Stream stream = response.GetResponseStream();
+			using System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
 			return reader.ReadToEnd();
 		}
 
@@ -468,9 +471,9 @@ namespace GetNews
 				request.Timeout = 9999;
 				try
 				{
-					System.Net.WebResponse response = request.GetResponse();
-					System.IO.Stream stream = response.GetResponseStream();
-					System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
+					using System.Net.WebResponse response = request.GetResponse();
+					using System.IO.Stream stream = response.GetResponseStream();
+					using System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
 					string text = reader.ReadToEnd();
 					this._outString = text;
 				}

@@ -61,6 +61,8 @@ namespace ADODB
 
         public void MoveNext() => position++;
 
+        public void Close() => table.Clear();
+
         public void AddNew(object FieldList, object Values)
         {
             table.Rows.Add(table.NewRow());

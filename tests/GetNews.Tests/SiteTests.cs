@@ -16,6 +16,7 @@ namespace GetNews.Tests
     public class SiteTests
     {
         const string NewsDB = "server=127.0.0.1;uid=sa;database=NewsDB;pwd=;";
+        const string NewsDSN = "Provider=SQLOLEDB.1;User ID=sa;password=;Initial Catalog=NewsDB;Data Source=127.0.0.1";
         const string Amlspotter = "server=127.0.0.1;uid=sa;pwd=;database=Amlspotter";
         const string Namecheck = "server=127.0.0.1;uid=sa;pwd=;database=Namecheck";
         static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(3) };
@@ -62,7 +63,7 @@ namespace GetNews.Tests
 
         static int CheckUsage(DateTime begin, DateTime end, int applicationID)
         {
-            var response = Soap("CheckUsage", "<key>any</key><BeginDate>" + begin.ToString("s") + "</BeginDate><EndDate>" + end.ToString("s")
+            var response = Soap("CheckUsage", "<key>key</key><BeginDate>" + begin.ToString("s") + "</BeginDate><EndDate>" + end.ToString("s")
                 + "</EndDate><applicationID>" + applicationID + "</applicationID>");
             return int.Parse(Regex.Match(response, "<CheckUsageResult>(-?\\d+)<").Groups[1].Value);
         }
@@ -104,6 +105,7 @@ namespace GetNews.Tests
             var page = WriteIndexPage("<a href=/Chinatimes/" + marker + ".htm target=_blank><font color=#000000>單則 " + marker + "</font></a>");
             Get("WebForm1.aspx");
             Get("WebForm1.aspx");
+            Assert.Contains("單則 " + marker + "</a>", Get("WebForm1.aspx"));
             Assert.Equal(1, Stored("/Chinatimes/" + marker + ".htm"));
 
             File.Delete(page);
@@ -150,6 +152,7 @@ namespace GetNews.Tests
             Assert.Contains("<td>新聞連結</td><td>新聞標題</td>", page);
             Assert.Contains("<a href=\"http://news.example/k" + marker + "\" target=_blank>前文<font color=red>" + marker + "</font>後文</a>", page);
             Assert.DoesNotContain("http://news.example/o" + marker, page);
+            Assert.Contains("前文<font color=red>" + marker + "</font>後文</a>", Search("WebForm4.aspx", marker.ToUpper()));
         }
 
         [Fact]
@@ -161,6 +164,7 @@ namespace GetNews.Tests
             foreach (var used in new[] { day.AddMinutes(-1), day, day.AddDays(3).AddMinutes(-1), day.AddDays(3) })
                 Sql(Amlspotter, "INSERT INTO NewsUsage (Cle, Code, DteUsed) VALUES ('KEY', 'N', @p0)", used);
             Sql(Namecheck, "INSERT INTO NewsUsage (Cle, Code, DteUsed) VALUES ('KEY', 'N', @p0)", day.AddDays(1));
+            Sql(Amlspotter, "INSERT INTO NewsUsage (Cle, Code, DteUsed) VALUES ('OTHER', 'N', @p0)", day);
 
             Assert.Equal(2, CheckUsage(day, day.AddDays(2), 1));
             Assert.Equal(1, CheckUsage(day, day.AddDays(2), 2));
@@ -190,6 +194,19 @@ namespace GetNews.Tests
                 new object[] { "select * from NoSuchTable" + marker, ADODB.CursorTypeEnum.adOpenKeyset, ADODB.LockTypeEnum.adLockOptimistic, null }));
 
             Assert.Contains("NoSuchTable" + marker, error.InnerException.Message);
+        }
+
+        [Fact]
+        public void AddRst2AccessInsertsEachRecordOnceWithItsText()
+        {
+            var functions = typeof(News).Assembly.GetType("GetNews.Functions");
+            var rs = functions.GetMethod("OpenRs").Invoke(null, new object[] { "select 'http://news.example/r" + marker + "' as link, 'it''s " + marker
+                + "' as title union all select 'http://news.example/s" + marker + "', 'two'", ADODB.CursorTypeEnum.adOpenKeyset, ADODB.LockTypeEnum.adLockOptimistic, null });
+
+            functions.GetMethod("AddRst2Access").Invoke(null, new object[] { rs, NewsDSN });
+
+            Assert.Equal("it's " + marker, Sql(NewsDB, "SELECT title FROM TNews WHERE link = @p0", "http://news.example/r" + marker));
+            Assert.Equal(1, Stored("/s" + marker));
         }
     }
 }
