@@ -148,7 +148,7 @@ namespace GetNews
 			System.Web.UI.WebControls.TableRow row = new System.Web.UI.WebControls.TableRow();
 			System.Web.UI.WebControls.TableCell linkCell = new System.Web.UI.WebControls.TableCell();
 			string before = Strings.Left(linkstr, linkstr.IndexOf(searchstr, StringComparison.CurrentCultureIgnoreCase));
-			string after = Strings.Mid(linkstr, checked(linkstr.IndexOf(searchstr, StringComparison.CurrentCultureIgnoreCase) + searchstr.Length + 1), linkstr.Length);
+			string after = Strings.Mid(linkstr, checked(before.Length + searchstr.Length + 1), linkstr.Length);
 			linkCell.Text = "<a href=\"" + System.Web.HttpUtility.HtmlAttributeEncode(urlstr) + "\" target=_blank>" + System.Web.HttpUtility.HtmlEncode(before) + "<font color=red>" + System.Web.HttpUtility.HtmlEncode(linkstr.Substring(before.Length, searchstr.Length)) + "</font>" + System.Web.HttpUtility.HtmlEncode(after) + "</a>";
 			row.Cells.Add(linkCell);
 			System.Web.UI.WebControls.TableCell textCell = new System.Web.UI.WebControls.TableCell();
