@@ -16,7 +16,6 @@ namespace GetNews.Tests
     public class SiteTests
     {
         const string NewsDB = "server=127.0.0.1;uid=sa;database=NewsDB;pwd=;";
-        const string NewsDSN = "Provider=SQLOLEDB.1;User ID=sa;password=;Initial Catalog=NewsDB;Data Source=127.0.0.1";
         const string Amlspotter = "server=127.0.0.1;uid=sa;pwd=;database=Amlspotter";
         const string Namecheck = "server=127.0.0.1;uid=sa;pwd=;database=Namecheck";
         static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(3) };
@@ -203,7 +202,7 @@ namespace GetNews.Tests
             var rs = functions.GetMethod("OpenRs").Invoke(null, new object[] { "select 'http://news.example/r" + marker + "' as link, 'it''s " + marker
                 + "' as title union all select 'http://news.example/s" + marker + "', 'two'", ADODB.CursorTypeEnum.adOpenKeyset, ADODB.LockTypeEnum.adLockOptimistic, null });
 
-            functions.GetMethod("AddRst2Access").Invoke(null, new object[] { rs, NewsDSN });
+            functions.GetMethod("AddRst2Access").Invoke(null, new object[] { rs, System.Configuration.ConfigurationManager.AppSettings["NewsDSN"] });
 
             Assert.Equal("it's " + marker, Sql(NewsDB, "SELECT title FROM TNews WHERE link = @p0", "http://news.example/r" + marker));
             Assert.Equal(1, Stored("/s" + marker));
