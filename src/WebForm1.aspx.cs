@@ -148,13 +148,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._HyperLink2 != null))
-				{
-				}
 				this._HyperLink2 = value;
-				if ((this._HyperLink2 != null))
-				{
-				}
 			}
 		}
 
@@ -167,13 +161,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._Label2 != null))
-				{
-				}
 				this._Label2 = value;
-				if ((this._Label2 != null))
-				{
-				}
 			}
 		}
 
@@ -186,13 +174,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._HyperLink1 != null))
-				{
-				}
 				this._HyperLink1 = value;
-				if ((this._HyperLink1 != null))
-				{
-				}
 			}
 		}
 
@@ -205,13 +187,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._Label1 != null))
-				{
-				}
 				this._Label1 = value;
-				if ((this._Label1 != null))
-				{
-				}
 			}
 		}
 
@@ -224,13 +200,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._Table1 != null))
-				{
-				}
 				this._Table1 = value;
-				if ((this._Table1 != null))
-				{
-				}
 			}
 		}
 

@@ -133,13 +133,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._TextBox1 != null))
-				{
-				}
 				this._TextBox1 = value;
-				if ((this._TextBox1 != null))
-				{
-				}
 			}
 		}
 
@@ -152,13 +146,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._HyperLink1 != null))
-				{
-				}
 				this._HyperLink1 = value;
-				if ((this._HyperLink1 != null))
-				{
-				}
 			}
 		}
 
@@ -171,13 +159,7 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if ((this._Label1 != null))
-				{
-				}
 				this._Label1 = value;
-				if ((this._Label1 != null))
-				{
-				}
 			}
 		}
 

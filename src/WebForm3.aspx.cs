@@ -28,11 +28,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_DataGrid1 != null)) {
-                }
                 _DataGrid1 = value;
-                if ((_DataGrid1 != null)) {
-                }
             }
         }
 
@@ -42,11 +38,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_Label1 != null)) {
-                }
                 _Label1 = value;
-                if ((_Label1 != null)) {
-                }
             }
         }
 
@@ -63,11 +55,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_HyperLink1 != null)) {
-                }
                 _HyperLink1 = value;
-                if ((_HyperLink1 != null)) {
-                }
             }
         }
 

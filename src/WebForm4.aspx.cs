@@ -27,11 +27,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_Table1 != null)) {
-                }
                 _Table1 = value;
-                if ((_Table1 != null)) {
-                }
             }
         }
 
@@ -41,11 +37,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_TextBox1 != null)) {
-                }
                 _TextBox1 = value;
-                if ((_TextBox1 != null)) {
-                }
             }
         }
 
@@ -71,11 +63,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_Label1 != null)) {
-                }
                 _Label1 = value;
-                if ((_Label1 != null)) {
-                }
             }
         }
 
@@ -92,11 +80,7 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_HyperLink1 != null)) {
-                }
                 _HyperLink1 = value;
-                if ((_HyperLink1 != null)) {
-                }
             }
         }
 
