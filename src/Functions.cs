@@ -4,17 +4,16 @@ namespace GetNews
 	using Microsoft.VisualBasic;
 	using Microsoft.VisualBasic.CompilerServices;
 	
-	[StandardModule]
-	internal sealed class Functions
+	internal static class Functions
 	{
 		// Methods
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public static ADODB.Recordset OpenRs(string SQL, ADODB.CursorTypeEnum CursorType = ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum LockType = ADODB.LockTypeEnum.adLockOptimistic, System.Web.UI.Page WebForm = null)
 		{
 			ADODB.Recordset recordset = new ADODB.RecordsetClass();
-			if ((NewsDB_conn == null))
+			if (NewsDB_conn == null)
 			{
-				NewsDB_conn = ((ADODB.Connection)(Interaction.CreateObject("ADODB.Connection", "")));
+				NewsDB_conn = (ADODB.Connection)Interaction.CreateObject("ADODB.Connection", "");
 				NewsDB_conn.Open(System.Configuration.ConfigurationManager.AppSettings["NewsDSN"], "", "", -1);
 			}
 			try
@@ -24,7 +23,7 @@ namespace GetNews
 			catch (Exception exception)
 			{
 				ProjectData.SetProjectError(exception);
-				if ((WebForm != null))
+				if (WebForm != null)
 				{
 					WebForm.Response.Write("您執行的程式發生不正常資料庫運作，系統已經終止此項運作，請待會再操作一次，若依舊發生錯誤，請將此訊息記錄下來交給系統開發單位!!!");
 					WebForm.Response.Write("<BR><font color=red>錯誤訊息:</font>" + Information.Err().Description);
@@ -57,16 +56,14 @@ namespace GetNews
 				maxNumber = 1;
 			}
 			maxRecordset = null;
-			int lastRow = checked(ds.Tables[0].Rows.Count - 1);
-			for (int rowIndex = 0; rowIndex <= lastRow; rowIndex = checked(rowIndex + 1))
+			for (int rowIndex = 0; rowIndex < ds.Tables[0].Rows.Count; rowIndex++)
 			{
 				ADODB.Recordset newRecordset = new ADODB.RecordsetClass();
 				newRecordset.Open("select * from TNews", connection, ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum.adLockPessimistic, -1);
 				newRecordset.AddNew(Type.Missing, Type.Missing);
 				newRecordset.Fields[0].Value = checked(maxNumber + rowIndex + 1);
 				bool exists = false;
-				int lastColumn = checked(ds.Tables[0].Columns.Count - 1);
-				for (int columnIndex = 1; columnIndex <= lastColumn; columnIndex = checked(columnIndex + 1))
+				for (int columnIndex = 1; columnIndex < ds.Tables[0].Columns.Count; columnIndex++)
 				{
 					ADODB.Recordset lookupRecordset = new ADODB.RecordsetClass();
 					string text = "select * from TNews where link like '" + Conversions.ToString(ds.Tables[0].Rows[rowIndex][columnIndex]).Replace("'", "''") + "'";
@@ -74,7 +71,7 @@ namespace GetNews
 					if (!lookupRecordset.EOF)
 					{
 						exists = true;
-						label.Text = (label.Text + "有資料" + text);
+						label.Text = label.Text + "有資料" + text;
 						break;
 					}
 					text = Conversions.ToString(ds.Tables[0].Rows[rowIndex][columnIndex]);
@@ -95,8 +92,7 @@ namespace GetNews
 			while (!rs.EOF)
 			{
 				System.Web.UI.WebControls.TableRow row = new System.Web.UI.WebControls.TableRow();
-				int lastField = checked(rs.Fields.Count - 1);
-				for (int fieldIndex = 0; fieldIndex <= lastField; fieldIndex = checked(fieldIndex + 1))
+				for (int fieldIndex = 0; fieldIndex < rs.Fields.Count; fieldIndex++)
 				{
 					System.Web.UI.WebControls.TableCell cell = new System.Web.UI.WebControls.TableCell();
 					cell.Text = System.Web.HttpUtility.HtmlEncode(Conversions.ToString(rs.Fields[fieldIndex].Value));
@@ -124,12 +120,10 @@ namespace GetNews
 			}
 			while (!rs.EOF)
 			{
-				int lastRecord = checked(rs.RecordCount - 1);
-				for (int recordIndex = 0; recordIndex <= lastRecord; recordIndex = checked(recordIndex + 1))
+				for (int recordIndex = 0; recordIndex < rs.RecordCount; recordIndex++)
 				{
 					string sql = "insert into TNews values(" + Conversions.ToString(nextNumber);
-					int lastField = checked(rs.Fields.Count - 1);
-					for (int fieldIndex = 0; fieldIndex <= lastField; fieldIndex = checked(fieldIndex + 1))
+					for (int fieldIndex = 0; fieldIndex < rs.Fields.Count; fieldIndex++)
 					{
 						sql = sql + ",'" + Convert.ToString(rs.Fields[fieldIndex].Value).Replace("'", "''") + "'";
 					}
@@ -148,7 +142,7 @@ namespace GetNews
 			System.Web.UI.WebControls.TableRow row = new System.Web.UI.WebControls.TableRow();
 			System.Web.UI.WebControls.TableCell linkCell = new System.Web.UI.WebControls.TableCell();
 			string before = Strings.Left(linkstr, linkstr.IndexOf(searchstr, StringComparison.CurrentCultureIgnoreCase));
-			string after = Strings.Mid(linkstr, checked(before.Length + searchstr.Length + 1), linkstr.Length);
+			string after = Strings.Mid(linkstr, before.Length + searchstr.Length + 1, linkstr.Length);
 			linkCell.Text = "<a href=\"" + System.Web.HttpUtility.HtmlAttributeEncode(urlstr) + "\" target=_blank>" + System.Web.HttpUtility.HtmlEncode(before) + "<font color=red>" + System.Web.HttpUtility.HtmlEncode(linkstr.Substring(before.Length, searchstr.Length)) + "</font>" + System.Web.HttpUtility.HtmlEncode(after) + "</a>";
 			row.Cells.Add(linkCell);
 			System.Web.UI.WebControls.TableCell textCell = new System.Web.UI.WebControls.TableCell();
@@ -160,8 +154,7 @@ namespace GetNews
 		public static string GetWebPage(string URL)
 		{
 			System.Net.WebProxy proxy = new System.Net.WebProxy();
-			Uri proxyUri = new Uri("http://filter.example:3128");
-			proxy.Address = proxyUri;
+			proxy.Address = new Uri("http://filter.example:3128");
 			System.Net.WebRequest request = System.Net.WebRequest.Create(URL);
 			request.Proxy = proxy;
 			request.Timeout = 9999;
@@ -272,7 +265,7 @@ namespace GetNews
 				string rest = null;
 				try
 				{
-					rest = Strings.Mid(Source, checked(Source.IndexOf("<li>") + 1), Source.Length);
+					rest = Strings.Mid(Source, Source.IndexOf("<li>") + 1, Source.Length);
 				}
 				catch (Exception exception)
 				{
@@ -287,7 +280,7 @@ namespace GetNews
 					this.urlstr = "http://news.chinatimes.com" + Strings.Left(link, link.IndexOf(" target="));
 					this.title = Strings.Left(block, block.IndexOf("</font>"));
 					string titleText = Conversions.ToString(this.title);
-					this.title = "中時電子報：" + Strings.Mid(titleText, checked(titleText.LastIndexOf(">") + 2), titleText.Length);
+					this.title = "中時電子報：" + Strings.Mid(titleText, titleText.LastIndexOf(">") + 2, titleText.Length);
 				}
 				catch (Exception exception)
 				{
@@ -297,7 +290,7 @@ namespace GetNews
 				}
 				if (Operators.ConditionalCompareObjectNotEqual(this.resttext, "stop", false))
 				{
-					this._resttext = Strings.Mid(rest, checked(rest.IndexOf("</a>") + 1), rest.Length);
+					this._resttext = Strings.Mid(rest, rest.IndexOf("</a>") + 1, rest.Length);
 				}
 			}
 		}
@@ -456,15 +449,14 @@ namespace GetNews
 			public void GetSource()
 			{
 				System.Net.WebRequest request = System.Net.WebRequest.Create(this._url);
-				if ((this._proxyState == 1))
+				if (this._proxyState == 1)
 				{
-					if ((Strings.StrComp(this._proxyPort, "", CompareMethod.Binary) == 0))
+					if (string.IsNullOrEmpty(this._proxyPort))
 					{
 						this._proxyPort = "80";
 					}
 					System.Net.WebProxy proxy = new System.Net.WebProxy();
-					Uri proxyUri = new Uri((this._proxyAddress + ":" + this._proxyPort));
-					proxy.Address = proxyUri;
+					proxy.Address = new Uri(this._proxyAddress + ":" + this._proxyPort);
 					proxy.Credentials = new System.Net.NetworkCredential(this._proxyAccount, this._proxyPassword, this._proxyDomain);
 					request.Proxy = proxy;
 				}
@@ -474,8 +466,7 @@ namespace GetNews
 					using System.Net.WebResponse response = request.GetResponse();
 					using System.IO.Stream stream = response.GetResponseStream();
 					using System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
-					string text = reader.ReadToEnd();
-					this._outString = text;
+					this._outString = reader.ReadToEnd();
 				}
 				catch (Exception exception)
 				{
