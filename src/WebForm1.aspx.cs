@@ -49,9 +49,9 @@ namespace GetNews
 				pageCode.ProxyPort = "3128";
 				pageCode.GetSource();
 				string message = pageCode.NoteMessage;
-				if ((Strings.StrComp(message, "", CompareMethod.Binary) == 0))
+				if (string.IsNullOrEmpty(message))
 				{
-					this.Label1.Text = ("使用 Proxy: " + pageCode.ProxyAddress + ":" + pageCode.ProxyPort);
+					this.Label1.Text = "使用 Proxy: " + pageCode.ProxyAddress + ":" + pageCode.ProxyPort;
 				}
 				else
 				{
@@ -73,15 +73,15 @@ namespace GetNews
 					Functions.ShowArow(Conversions.ToString(newsParser.urlstr), Conversions.ToString(newsParser.title), "", ref table);
 				}
 				this.Table1 = table;
-				newsSet.Tables["TNews"].Rows.RemoveAt(checked(newsSet.Tables["TNews"].Rows.Count - 1));
-				this.Table1.Rows.RemoveAt(checked(this.Table1.Rows.Count - 1));
+				newsSet.Tables["TNews"].Rows.RemoveAt(newsSet.Tables["TNews"].Rows.Count - 1);
+				this.Table1.Rows.RemoveAt(this.Table1.Rows.Count - 1);
 				string dsn = System.Configuration.ConfigurationManager.AppSettings["NewsDSN"];
 				Label label = this.Label2;
 				Functions.AddDataset2SQL(ref newsSet, dsn, ref label);
 				this.Label2 = label;
 			}
 			this.Label1.Text = "您好！歡迎參觀今日新聞(新聞來源：中時電子報)";
-			this.Label2.Text = ("現在時間：" + Conversions.ToString(DateTime.Now));
+			this.Label2.Text = "現在時間：" + Conversions.ToString(DateTime.Now);
 			connectionString = System.Configuration.ConfigurationManager.AppSettings["NewsDatabase"];
 			connection = new System.Data.SqlClient.SqlConnection(connectionString);
 			connection.Open();
@@ -124,17 +124,14 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				DataGridItemEventHandler handler;
-				if ((this._DataGrid1 != null))
+				if (this._DataGrid1 != null)
 				{
-					handler = new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
-					this._DataGrid1.ItemDataBound -= handler;
+					this._DataGrid1.ItemDataBound -= new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
 				}
 				this._DataGrid1 = value;
-				if ((this._DataGrid1 != null))
+				if (this._DataGrid1 != null)
 				{
-					handler = new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
-					this._DataGrid1.ItemDataBound += handler;
+					this._DataGrid1.ItemDataBound += new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
 				}
 			}
 		}

@@ -85,17 +85,14 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				DataGridItemEventHandler handler;
-				if ((this._DataGrid1 != null))
+				if (this._DataGrid1 != null)
 				{
-					handler = new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
-					this._DataGrid1.ItemDataBound -= handler;
+					this._DataGrid1.ItemDataBound -= new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
 				}
 				this._DataGrid1 = value;
-				if ((this._DataGrid1 != null))
+				if (this._DataGrid1 != null)
 				{
-					handler = new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
-					this._DataGrid1.ItemDataBound += handler;
+					this._DataGrid1.ItemDataBound += new DataGridItemEventHandler(this.DataGrid1_ItemDataBound);
 				}
 			}
 		}
@@ -109,17 +106,14 @@ namespace GetNews
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				EventHandler handler;
-				if ((this._Button1 != null))
+				if (this._Button1 != null)
 				{
-					handler = new EventHandler(this.Button1_Click);
-					this._Button1.Click -= handler;
+					this._Button1.Click -= new EventHandler(this.Button1_Click);
 				}
 				this._Button1 = value;
-				if ((this._Button1 != null))
+				if (this._Button1 != null)
 				{
-					handler = new EventHandler(this.Button1_Click);
-					this._Button1.Click += handler;
+					this._Button1.Click += new EventHandler(this.Button1_Click);
 				}
 			}
 		}

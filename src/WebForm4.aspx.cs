@@ -47,11 +47,11 @@ namespace GetNews {
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
-                if ((_Button1 != null)) {
+                if (_Button1 != null) {
                     _Button1.Click -= new System.EventHandler(Button1_Click);
                 }
                 _Button1 = value;
-                if ((_Button1 != null)) {
+                if (_Button1 != null) {
                     _Button1.Click += new System.EventHandler(Button1_Click);
                 }
             }
