@@ -17,19 +17,19 @@ public class News
     [OperationContract]
     public string GetNews(string searchText, string key, int applicationID)
     {
-        string jsonDoc1 = default;
+        string jsonDoc = default;
         if (checkKey(key, applicationID))
         {
-            string bingUri1 = ConfigurationManager.AppSettings["BingAddress"] + "news/Bingsearch?";
-            string bingId1 = Strings.StrReverse(ConfigurationManager.AppSettings["BingId"]);
+            string bingUri = ConfigurationManager.AppSettings["BingAddress"] + "news/Bingsearch?";
+            string bingId = Strings.StrReverse(ConfigurationManager.AppSettings["BingId"]);
             using var client = new WebClient { Encoding = System.Text.Encoding.UTF8 };
-            client.Headers.Add("Ocp-Apim-Subscription-Key", bingId1);
-            string n = bingUri1 + searchText;
+            client.Headers.Add("Ocp-Apim-Subscription-Key", bingId);
+            string requestUri = bingUri + searchText;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             try
             {
-                jsonDoc1 = client.DownloadString(n);
-                bool x = logKey(key, "N", applicationID);
+                jsonDoc = client.DownloadString(requestUri);
+                logKey(key, "N", applicationID);
             }
             catch (Exception ex)
             {
@@ -42,7 +42,7 @@ public class News
             throw new FaultException("Key Not Authorized");
         }
 
-        return jsonDoc1;
+        return jsonDoc;
     }
 
     [OperationContract]
